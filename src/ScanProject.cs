@@ -59,7 +59,7 @@ namespace WelsaTec.Scan
         public void Save(string path)
         {
             byte[] bytes = Serialize();
-            WelsaTec.Storage.AtomicFile.Write(path, stream =>
+            AtomicFile.Write(path, stream =>
             {
                 stream.Write(bytes, 0, bytes.Length);
             });
@@ -310,7 +310,7 @@ namespace WelsaTec.Scan
 
             lock (SaveGate)
             {
-                WelsaTec.Storage.AtomicFile.Write(path, output =>
+                AtomicFile.Write(path, output =>
                 {
                     using (var archive = new ZipArchive(output, ZipArchiveMode.Create, true, Encoding.UTF8))
                     {
