@@ -18,7 +18,7 @@ namespace WelsaTec.Scan
         /// Returns an empty list, not an error, when the engine executable is absent.
         /// </summary>
         public static IList<string> ListLanguages() { return File.Exists(TesseractBridge.Executable) ? TesseractBridge.Languages : new string[0]; }
-        private static string Run(string arguments, CancellationToken token)
+        internal static string Run(string arguments, CancellationToken token)
         {
             ProcessStartInfo start = new ProcessStartInfo(EnginePath, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(EnginePath) };
             using (Process process = Process.Start(start))
@@ -33,6 +33,6 @@ namespace WelsaTec.Scan
             }
         }
 
-        private static string Quote(string value) { return "\"" + (value ?? "").Replace("\"", "\\\"") + "\""; }
+        internal static string Quote(string value) { return "\"" + (value ?? "").Replace("\"", "\\\"") + "\""; }
     }
 }

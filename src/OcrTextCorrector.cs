@@ -223,7 +223,7 @@ namespace WelsaTec.Scan
             return table[left.Length, right.Length];
         }
 
-        private static void Run(string executable, string arguments, string workingDirectory, CancellationToken token)
+        internal static void Run(string executable, string arguments, string workingDirectory, CancellationToken token)
         {
             ProcessStartInfo start = new ProcessStartInfo(executable, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory };
             using (Process process = Process.Start(start))
