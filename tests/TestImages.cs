@@ -3,6 +3,9 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 
+// Mono's libgdiplus can crash when several threads draw at once, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WelsaTec.Scan.Tests
 {
     /// <summary>
