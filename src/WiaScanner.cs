@@ -11,7 +11,7 @@ namespace WelsaTec.Scan {
       var result = new List<string>();
       dynamic manager = null;
       try {
-        var type = Type.GetTypeFromProgID("WIA.DeviceManager");
+        var type = ComType("WIA.DeviceManager");
         if (type == null) return result;
         manager = Activator.CreateInstance(type);
         foreach (var info in manager.DeviceInfos) {
@@ -35,7 +35,7 @@ namespace WelsaTec.Scan {
       var output = Path.Combine(Path.GetTempPath(), "LantaRen-" + Guid.NewGuid().ToString("N") + ".png");
       dynamic dialog = null, image = null;
       try {
-        var type = Type.GetTypeFromProgID("WIA.CommonDialog") ??
+        var type = ComType("WIA.CommonDialog") ??
                    throw new InvalidOperationException("Windows Image Acquisition is unavailable.");
         dialog = Activator.CreateInstance(type);
         image = dialog.ShowAcquireImage(1, 1, 0, PngFormat, true, true, false);
@@ -68,7 +68,7 @@ namespace WelsaTec.Scan {
       dynamic device = null;
       dynamic collection = null;
       try {
-        var type = Type.GetTypeFromProgID("WIA.DeviceManager") ??
+        var type = ComType("WIA.DeviceManager") ??
                    throw new InvalidOperationException("Windows Image Acquisition is unavailable.");
         manager = Activator.CreateInstance(type);
         dynamic devices = manager;
@@ -142,6 +142,14 @@ namespace WelsaTec.Scan {
         if (device != null && Marshal.IsComObject(device)) Marshal.FinalReleaseComObject(device);
         if (manager != null && Marshal.IsComObject(manager)) Marshal.FinalReleaseComObject(manager);
       }
+    }
+
+    /// <summary>
+    /// Where the runtime has no COM activation (Mono), the type is looked up by name in assembly WIA.
+    /// </summary>
+    private static Type ComType(string progId) {
+      try { return Type.GetTypeFromProgID(progId); }
+      catch (NotImplementedException) { return Type.GetType(progId + ", WIA"); }
     }
 
     /// <summary>
