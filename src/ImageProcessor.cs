@@ -373,8 +373,12 @@ namespace WelsaTec.Scan
             var mask = InkMask(p);
             var columns = new int[p.Width];
             var rows = new int[p.Height];
-            for (int i = 0; i < mask.Length; i++) if (mask[i]) { columns[i % p.Width]++; rows[i / p.Width]++; }
+            int ink = 0;
+            for (int i = 0; i < mask.Length; i++) if (mask[i]) { columns[i % p.Width]++; rows[i / p.Width]++; ink++; }
             int side = Math.Min(p.Width, p.Height), limit = side / 500, pad = side / 100;
+            // A page with less ink than one short side's length holds only specks: it stays as it
+            // is, like an all-white page, rather than shrinking to a speck.
+            if (ink < side) return p;
             int left = Array.FindIndex(columns, n => n > limit), right = Array.FindLastIndex(columns, n => n > limit);
             int top = Array.FindIndex(rows, n => n > limit), bottom = Array.FindLastIndex(rows, n => n > limit);
             if (left < 0 || top < 0) return p;

@@ -51,14 +51,14 @@ namespace WelsaTec.Scan.Tests
         }
 
         [Fact]
-        public void CropTrimsWhiteMarginsButKeepsBlankPage()
+        public void CropTrimsWhiteMarginsButKeepsABlankPageWithSpecks()
         {
             using (var page = new Bitmap(300, 200))
             {
                 using (var g = Graphics.FromImage(page)) { g.Clear(Color.White); g.FillRectangle(Brushes.Black, 100, 80, 50, 30); }
                 using (var result = Run(page, new EnhanceOptions { CropWhite = true }))
                     Assert.True(result.Width >= 50 && result.Width <= 56 && result.Height >= 30 && result.Height <= 36, result.Size.ToString());
-                using (var g = Graphics.FromImage(page)) g.Clear(Color.White);
+                using (var g = Graphics.FromImage(page)) { g.Clear(Color.White); g.FillRectangle(Brushes.Gray, 40, 40, 2, 2); }
                 using (var result = Run(page, new EnhanceOptions { CropWhite = true })) Assert.Equal(page.Size, result.Size);
             }
         }
