@@ -15,7 +15,7 @@ namespace WelsaTec.Scan.Tests
 
             var result = Cli.Run("--archive-pdf", output, earlier, first);
             Assert.True(result.Exit == 0, result.Err);
-            Assert.Contains("Pages:           3", Cli.Tool("pdfinfo", output));
+            Assert.Equal(3, CommandLineTests.PageCount(output));
         }
 
         [Fact]

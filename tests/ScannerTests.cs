@@ -40,9 +40,9 @@ namespace WelsaTec.Scan.Tests
             string fed = Path.Combine(folder, "fed.pdf"), flat = Path.Combine(folder, "flat.pdf");
             var result = Run(paper, "--scan", feeder, fed);
             Assert.True(result.Exit == 0, result.Err);
-            Assert.Contains("Pages:           2", Cli.Tool("pdfinfo", fed));
+            Assert.Equal(2, CommandLineTests.PageCount(fed));
             Assert.Equal(0, Run(paper, "--scan", flatbed, flat).Exit);
-            Assert.Contains("Pages:           1", Cli.Tool("pdfinfo", flat));
+            Assert.Equal(1, CommandLineTests.PageCount(flat));
         }
 
         [Fact]
