@@ -35,7 +35,6 @@ namespace WelsaTec.Scan
         /// </summary>
         public static void Export(string destination, IList<PageDocument> pages, PdfOptions options, CancellationToken token)
         {
-            if (pages == null || pages.Count == 0) throw new InvalidOperationException("At least one page is required.");
             string language = EngineLanguage(options.OcrLanguage);
             string folder = Path.Combine(Path.GetTempPath(), "WelsaTec", "Scan", "ocr-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
