@@ -89,14 +89,15 @@ namespace WelsaTec.Scan
                         if(File.Exists(dst)){backup=dst+"."+suffix+".renamebak";File.Replace(temporary,dst,backup,true);}
                         else File.Move(temporary,dst);
                         // Set before deleting the source so that, on success, finally removes the
-                        // backup. The catch resets it so finally leaves the backup alone after a
-                        // rollback.
+                        // backup. The catch resets it first so finally leaves the backup alone after
+                        // a rollback, even one that fails.
                         completed=true;
                         try{File.Delete(src);}
                         catch{
+                            completed=false;
                             if(backup!=null)RestoreWithRetry(backup,dst,TimeSpan.FromSeconds(8));
                             else DeleteWithRetry(dst,TimeSpan.FromSeconds(8));
-                            completed=false;throw;
+                            throw;
                         }
                     }
                     if(backup!=null)DeleteWithRetry(backup,TimeSpan.FromSeconds(8));

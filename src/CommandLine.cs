@@ -47,8 +47,11 @@ internal static class CommandLine
             }
 
             ValidateKnownOptions(args);
-            // The source, and through it the polling timer, is disposed when Run returns.
-            using var cancellation = Cancellation(args);
+            // Flags are accepted in any case above, so they are read in lower case below.
+            args = args.Select((x, i) => i > 0 && FlagOptions.Contains(x) ? x.ToLowerInvariant() : x).ToArray();
+            // The source and the polling timer are disposed when Run returns.
+            using var cancellation = Cancellation(args, out Timer? timer);
+            using var polling = timer;
             var token = cancellation.Token;
             if (args[0] is "--images-to-pdf" or "--archive-pdf" or "--ocr")
                 return Archive(args, token);
@@ -429,16 +432,17 @@ internal static class CommandLine
             }
         }
     }
-    private static CancellationTokenSource Cancellation(string[] args)
+    private static CancellationTokenSource Cancellation(string[] args, out Timer? timer)
     {
         var source = new CancellationTokenSource();
+        timer = null;
         string? path = Value(args, "--cancel-file");
         if (!string.IsNullOrWhiteSpace(path))
         {
             // The cancel file is polled every 100 ms, starting immediately, so a file that already
             // exists at start cancels the run at once. The timer is disposed once cancellation
-            // fires.
-            var timer = new Timer(_ => { if (File.Exists(path)) source.Cancel(); }, null, 0, 100);
+            // fires, or by the caller.
+            timer = new Timer(_ => { if (File.Exists(path)) source.Cancel(); }, null, 0, 100);
             source.Token.Register(timer.Dispose);
         }
         return source;

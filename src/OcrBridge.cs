@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace WelsaTec.Scan
 {
@@ -23,10 +24,11 @@ namespace WelsaTec.Scan
             ProcessStartInfo start = new ProcessStartInfo(EnginePath, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(EnginePath) };
             using (Process process = Process.Start(start))
             {
-                // Polls every 100 ms so cancellation can kill the process; output is read only
-                // after exit.
+                // Polls every 100 ms so cancellation can kill the process; both streams are drained
+                // meanwhile, so a full pipe cannot stall the engine.
+                Task<string> outputTask = process.StandardOutput.ReadToEndAsync(), errorTask = process.StandardError.ReadToEndAsync();
                 while (!process.WaitForExit(100)) { if (token.IsCancellationRequested) { try { process.Kill(); } catch { } token.ThrowIfCancellationRequested(); } }
-                string output = process.StandardOutput.ReadToEnd(), error = process.StandardError.ReadToEnd();
+                string output = outputTask.Result, error = errorTask.Result;
                 // Any non-zero exit is a failure; stderr text is preferred as the message.
                 if (process.ExitCode != 0) throw new InvalidOperationException(string.IsNullOrWhiteSpace(error) ? ("Local OCR failed with exit code " + process.ExitCode + ".") : error.Trim());
                 return output;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace WelsaTec.Scan
 {
@@ -75,8 +76,8 @@ namespace WelsaTec.Scan
 
             List<Replacement> replacements = new List<Replacement>();
             HashSet<Candidate> used = new HashSet<Candidate>();
-            // At most one replacement per prefix per page, and a candidate replaced for "UV"
-            // cannot be reused for "A".
+            // At most one replacement per prefix per page, and a candidate matched for "UV"
+            // cannot be reused for "A", even when it matched exactly.
             foreach (string prefix in new[] { "UV", "A" })
             {
                 Candidate best = null;
@@ -106,10 +107,10 @@ namespace WelsaTec.Scan
                         }
                     }
                 }
+                if (best != null) used.Add(best);
                 // An exact match needs no rewrite.
                 if (best != null && !string.Equals(best.Value, bestValue, StringComparison.Ordinal))
                 {
-                    used.Add(best);
                     replacements.Add(new Replacement { Candidate = best, Value = bestValue });
                 }
             }
@@ -228,8 +229,10 @@ namespace WelsaTec.Scan
             ProcessStartInfo start = new ProcessStartInfo(executable, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory };
             using (Process process = Process.Start(start))
             {
+                // Both streams are drained while the tool runs, so a full pipe cannot stall it.
+                Task<string> outputTask = process.StandardOutput.ReadToEndAsync(), errorTask = process.StandardError.ReadToEndAsync();
                 while (!process.WaitForExit(100)) { if (token.IsCancellationRequested) { try { process.Kill(); } catch { } token.ThrowIfCancellationRequested(); } }
-                string output = process.StandardOutput.ReadToEnd(), error = process.StandardError.ReadToEnd();
+                string output = outputTask.Result, error = errorTask.Result;
                 // qpdf exit code 3 means warnings only and is accepted; any other non-zero code
                 // fails.
                 if (process.ExitCode != 0 && process.ExitCode != 3) throw new InvalidOperationException("SCAN-E046 " + (string.IsNullOrWhiteSpace(error) ? output.Trim() : error.Trim()));

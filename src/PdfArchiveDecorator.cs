@@ -104,9 +104,11 @@ namespace WelsaTec.Scan {
                     string page = ObjectBody(ascii, firstPage);
                     int insertion = page.LastIndexOf(">>", StringComparison.Ordinal);
                     if (insertion < 0) throw new InvalidDataException("The OCR PDF page dictionary is invalid.");
-                    // Sets /Annots to a single entry, appended after any existing keys in the page
-                    // dictionary.
-                    page = page.Insert(insertion, " /Annots [" + annotationNumber + " 0 R] ");
+                    // Joins an /Annots array the page already has, or else appends /Annots with a
+                    // single entry after the existing keys in the page dictionary.
+                    Match annots = Regex.Match(page, @"/Annots\s*\[");
+                    page = annots.Success ? page.Insert(annots.Index + annots.Length, annotationNumber + " 0 R ")
+                        : page.Insert(insertion, " /Annots [" + annotationNumber + " 0 R] ");
                     objects.Add(TextObject(firstPage, page));
                 }
             }

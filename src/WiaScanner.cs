@@ -41,10 +41,12 @@ namespace WelsaTec.Scan {
         image = dialog.ShowAcquireImage(1, 1, 0, PngFormat, true, true, false);
         if (image == null) return null;
         image.SaveFile(output);
-        // A missing or zero-length file is reported as an error rather than returned as a scanned
-        // page.
-        if (!File.Exists(output) || new FileInfo(output).Length == 0)
+        // A missing or zero-length file is deleted and reported as an error rather than returned as
+        // a scanned page.
+        if (!File.Exists(output) || new FileInfo(output).Length == 0) {
+          try { File.Delete(output); } catch { }
           throw new IOException("The scanner returned an empty image.");
+        }
         return output;
       } catch (COMException ex) when (ex.ErrorCode == unchecked((int)0x80210064) ||
                                        ex.ErrorCode == unchecked((int)0x800704C7)) {
@@ -115,9 +117,10 @@ namespace WelsaTec.Scan {
             var output = Path.Combine(Path.GetTempPath(),
               "LantaRen-" + Guid.NewGuid().ToString("N") + ".png");
             page.SaveFile(output);
+            // Added before the check, so the cleanup below also deletes an empty page file.
+            result.Add(output);
             if (!File.Exists(output) || new FileInfo(output).Length == 0)
               throw new IOException("The scanner returned an empty image.");
-            result.Add(output);
           } catch (COMException ex) {
             var code = unchecked((uint)ex.ErrorCode);
             // The cancel is rethrown as OperationCanceledException tied to the token, so the outer

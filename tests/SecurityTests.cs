@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace WelsaTec.Scan.Tests
@@ -34,6 +37,16 @@ namespace WelsaTec.Scan.Tests
             Assert.Equal(2, result.Exit);
             Assert.Contains("SCAN-E055", result.Err);
             Assert.False(File.Exists(output));
+            // Flags are accepted in any case, and so they are read.
+            Assert.Equal(2, Cli.Run("--archive-pdf", output, page, "--PdfA", "--password", "secret").Exit);
+            Assert.False(File.Exists(output));
+        }
+
+        [Fact]
+        public void ToolRunsDrainOutputLargerThanThePipeHolds()
+        {
+            var run = Task.Run(() => OcrTextCorrector.Run("/bin/sh", "-c \"head -c 200000 /dev/zero >&2; head -c 200000 /dev/zero\"", folder, CancellationToken.None));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
         }
     }
 }
