@@ -110,7 +110,7 @@ namespace WelsaTec.Scan
         /// before the commit point undoes the swaps in reverse order. A null or empty list does
         /// nothing.
         /// </summary>
-        public static void WriteBatch(IList<BatchItem> items,System.Threading.CancellationToken token)
+        public static void WriteBatch(IList<BatchItem> items,CancellationToken token)
         {
             if(items==null||items.Count==0)return;
             var destinations=items.Select(x=>Path.GetFullPath(x.Destination)).ToList();

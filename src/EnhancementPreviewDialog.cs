@@ -33,7 +33,7 @@ internal sealed class EnhancementPreviewDialog : Window {
  /// </summary>
  private static SysDrawing.Bitmap Downsample(SysDrawing.Bitmap input,int maximumWidth){if(input.Width<=maximumWidth)return new SysDrawing.Bitmap(input);var h=Math.Max(1,(int)Math.Round(input.Height*((double)maximumWidth/input.Width)));return new SysDrawing.Bitmap(input,maximumWidth,h);}
  private static DockPanel Pane(string title,UIElement content){var p=new DockPanel{Margin=new Thickness(7)};var label=new TextBlock{Text=title,FontSize=18,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,8)};DockPanel.SetDock(label,Dock.Top);p.Children.Add(label);p.Children.Add(content);return p;}
- private static Button Button(string text,bool primary){var b=new Button{Content=text,FontSize=16,MinHeight=46,MinWidth=130,Margin=new Thickness(8,0,0,0),Padding=new Thickness(16,7,16,7),Background=primary?new SolidColorBrush(System.Windows.Media.Color.FromRgb(16,125,103)):Brushes.White,Foreground=primary?Brushes.White:Brushes.Black};AutomationProperties.SetName(b,text);return b;}
+ private static Button Button(string text,bool primary){var b=new Button{Content=text,FontSize=16,MinHeight=46,MinWidth=130,Margin=new Thickness(8,0,0,0),Padding=new Thickness(16,7,16,7),Background=primary?new SolidColorBrush(Color.FromRgb(16,125,103)):Brushes.White,Foreground=primary?Brushes.White:Brushes.Black};AutomationProperties.SetName(b,text);return b;}
  /// <summary>
  /// The image is loaded fully and frozen before the stream is disposed, so the bitmap can be
  /// disposed and the source used from the UI thread.

@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 
 namespace WelsaTec.Scan

@@ -49,11 +49,11 @@ namespace WelsaTec.Scan {
                 metadataNumber = maxExisting++;
                 int iccNumber = maxExisting++;
                 int intentNumber = maxExisting++;
-                string profilePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                string profilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                     "assets", "color", "sRGB.icc");
                 // Falls back to the path two directories up from the executable folder.
                 if (!File.Exists(profilePath))
-                    profilePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+                    profilePath = Path.GetFullPath(Path.Combine(
                         AppDomain.CurrentDomain.BaseDirectory, "..", "..", "assets", "color", "sRGB.icc"));
                 if (!File.Exists(profilePath))
                     throw new FileNotFoundException("SCAN-E045 The PDF/A color profile is missing.", profilePath);

@@ -36,7 +36,7 @@ namespace WelsaTec.Scan
     public static class PdfWriter
     {
         public static void Save(string path, IList<PageDocument> pages, PdfOptions options) { Save(path, pages, options, CancellationToken.None); }
-        public static void Save(string path, IList<PageDocument> pages, PdfOptions options, System.Threading.CancellationToken token)
+        public static void Save(string path, IList<PageDocument> pages, PdfOptions options, CancellationToken token)
         {
             if (pages == null || pages.Count == 0) throw new InvalidOperationException("At least one page is required.");
             options = options ?? new PdfOptions();
@@ -84,7 +84,7 @@ namespace WelsaTec.Scan
         }
 
         public static void Write(Stream stream, IList<PageDocument> pages, PdfOptions options) { Write(stream, pages, options, CancellationToken.None); }
-        public static void Write(Stream stream, IList<PageDocument> pages, PdfOptions options, System.Threading.CancellationToken token)
+        public static void Write(Stream stream, IList<PageDocument> pages, PdfOptions options, CancellationToken token)
         {
             if (stream == null || !stream.CanWrite) throw new ArgumentException("A writable stream is required.");
             options = options ?? new PdfOptions();
@@ -227,7 +227,7 @@ namespace WelsaTec.Scan
         {
             using (MemoryStream stream = new MemoryStream())
             {
-                System.Drawing.Imaging.ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(delegate(ImageCodecInfo x) { return x.FormatID == ImageFormat.Jpeg.Guid; });
+                ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(delegate(ImageCodecInfo x) { return x.FormatID == ImageFormat.Jpeg.Guid; });
                 // Quality is clamped to 30–100 before encoding.
                 using (EncoderParameters parameters = new EncoderParameters(1)) { parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Max(30, Math.Min(100, quality))); bitmap.Save(stream, codec, parameters); }
                 return stream.ToArray();
