@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 
 namespace WelsaTec.Scan {
     /// <summary>
@@ -138,13 +139,11 @@ namespace WelsaTec.Scan {
         }
 
         internal byte[][] ExportUndo() {
-            return System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(undo, x => (byte[])x.Clone()));
+            return undo.Select(x => (byte[])x.Clone()).ToArray();
         }
 
         internal byte[][] ExportRedo() {
-            return System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(redo, x => (byte[])x.Clone()));
+            return redo.Select(x => (byte[])x.Clone()).ToArray();
         }
 
         public static List<PageDocument> Load(string path) {
@@ -188,8 +187,8 @@ namespace WelsaTec.Scan {
         /// Example: [A,B,C,D] with {C,D} and direction -1 gives [A,C,D,B].
         /// </summary>
         public static List<T> MoveByOne<T>(IEnumerable<T> source, IEnumerable<T> selection, int direction) {
-            var values = System.Linq.Enumerable.ToList(source);
-            var selected = new HashSet<T>(selection ?? System.Linq.Enumerable.Empty<T>());
+            var values = source.ToList();
+            var selected = new HashSet<T>(selection ?? Enumerable.Empty<T>());
             if (selected.Count == 0 || direction == 0) return values;
             if (direction < 0) {
                 for (int i = 1; i < values.Count; i++)
@@ -210,13 +209,11 @@ namespace WelsaTec.Scan {
         /// [A,B,C,D] with {D} before B gives [A,D,B,C].
         /// </summary>
         public static List<T> MoveBefore<T>(IEnumerable<T> source, IEnumerable<T> selection, T target) {
-            var values = System.Linq.Enumerable.ToList(source);
-            var selected = new HashSet<T>(selection ?? System.Linq.Enumerable.Empty<T>());
+            var values = source.ToList();
+            var selected = new HashSet<T>(selection ?? Enumerable.Empty<T>());
             if (selected.Count == 0 || selected.Contains(target) || !values.Contains(target)) return values;
-            var moving = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(values, selected.Contains));
-            var remaining = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(values, x => !selected.Contains(x)));
+            var moving = values.Where(selected.Contains).ToList();
+            var remaining = values.Where(x => !selected.Contains(x)).ToList();
             int index = remaining.IndexOf(target);
             if (index < 0) index = remaining.Count;
             remaining.InsertRange(index, moving);

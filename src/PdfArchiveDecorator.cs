@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace WelsaTec.Scan {
     /// <summary>
@@ -11,7 +13,7 @@ namespace WelsaTec.Scan {
     /// new xref section and a /Prev link. The original bytes are never rewritten.
     /// </summary>
     internal static class PdfArchiveDecorator {
-        public static void Apply(string path, PdfOptions options, System.Threading.CancellationToken token) {
+        public static void Apply(string path, PdfOptions options, CancellationToken token) {
             byte[] original = File.ReadAllBytes(path);
             token.ThrowIfCancellationRequested();
             // Code page 28591 maps each byte to one char, so character indexes equal byte offsets
@@ -30,7 +32,7 @@ namespace WelsaTec.Scan {
             string id = MatchValue(trailer, @"/ID\s*(\[\s*<[^>]+>\s*<[^>]+>\s*\])");
             if (string.IsNullOrEmpty(root)) throw new InvalidDataException("The OCR PDF trailer has no document root.");
 
-            var objects = new System.Collections.Generic.List<PdfObject>();
+            var objects = new List<PdfObject>();
             // New object numbers start above both the trailer's /Size and the highest "N G obj"
             // found, so they cannot collide.
             int maxExisting = Math.Max(size, MaxObjectNumber(ascii) + 1);
@@ -82,17 +84,15 @@ namespace WelsaTec.Scan {
             // Every referenced ToUnicode stream is overwritten with a byte-to-itself mapping over
             // the 0000 to FFFF range. Distinct keeps each object from being written twice.
             if (options.PdfA) {
-                foreach (int toUnicode in System.Linq.Enumerable.Distinct(
-                    System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<Match>(
-                    Regex.Matches(ascii, @"/ToUnicode\s+(\d+)\s+\d+\s+R")),
-                    m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture))))
+                foreach (int toUnicode in Regex.Matches(ascii, @"/ToUnicode\s+(\d+)\s+\d+\s+R").Cast<Match>()
+                    .Select(m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).Distinct())
                     objects.Add(StreamObject(toUnicode, "", UnicodeIdentityCMap()));
             }
 
             // The note goes on the first page object found in file order, or is skipped when no
             // page matches the pattern.
             if (!string.IsNullOrWhiteSpace(options.AnnotationText)) {
-                int firstPage = System.Linq.Enumerable.FirstOrDefault(PageNumbers(ascii));
+                int firstPage = PageNumbers(ascii).FirstOrDefault();
                 if (firstPage > 0) {
                     int appearanceNumber = maxExisting++;
                     int annotationNumber = maxExisting++;
@@ -114,16 +114,15 @@ namespace WelsaTec.Scan {
             }
 
             // /Size must exceed the highest object number written.
-            int newSize = Math.Max(maxExisting, System.Linq.Enumerable.Max(
-                System.Linq.Enumerable.Select(objects, x => x.Number)) + 1);
+            int newSize = Math.Max(maxExisting, objects.Max(x => x.Number) + 1);
             AtomicFile.Write(path, output => {
                 output.Write(original, 0, original.Length);
                 // Makes sure each new object starts on its own line.
                 if (original.Length == 0 || original[original.Length - 1] != (byte)'\n') WriteAscii(output, "\n");
-                var positions = new System.Collections.Generic.List<Tuple<int, long>>();
+                var positions = new List<Tuple<int, long>>();
                 // Objects are written in number order, and each gets its own one-entry xref
                 // subsection. Offsets are byte positions from the start of the file.
-                foreach (PdfObject item in System.Linq.Enumerable.OrderBy(objects, x => x.Number)) {
+                foreach (PdfObject item in objects.OrderBy(x => x.Number)) {
                     token.ThrowIfCancellationRequested();
                     positions.Add(Tuple.Create(item.Number, output.Position));
                     WriteAscii(output, item.Number + " 0 obj\n");
@@ -214,18 +213,14 @@ namespace WelsaTec.Scan {
             if (value == "rectangle" || value == "square") return "q 0.10 0.49 0.40 RG 2 w 2 2 176 30 re S Q";
             return "q 1 0.86 0.2 rg 1 1 32 32 re f 0.2 0.2 0.15 RG 2 w 8 17 m 26 17 l S 17 8 m 17 26 l S Q";
         }
-        private static System.Collections.Generic.IEnumerable<int> PageNumbers(string ascii) {
-            Match[] matches = System.Linq.Enumerable.Cast<Match>(Regex.Matches(ascii,
-                @"(?m)^(\d+)\s+0\s+obj\s*\r?\n\s*<<\s*/Type\s*/Page(?!s)\b")).ToArray();
-            return System.Linq.Enumerable.Distinct(
-                System.Linq.Enumerable.Select(matches,
-                    m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)));
+        private static IEnumerable<int> PageNumbers(string ascii) {
+            Match[] matches = Regex.Matches(ascii,
+                @"(?m)^(\d+)\s+0\s+obj\s*\r?\n\s*<<\s*/Type\s*/Page(?!s)\b").Cast<Match>().ToArray();
+            return matches.Select(m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).Distinct();
         }
         private static int MaxObjectNumber(string ascii) {
-            return System.Linq.Enumerable.Max(System.Linq.Enumerable.DefaultIfEmpty(
-                System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Cast<Match>(Regex.Matches(ascii, @"(?m)^(\d+)\s+\d+\s+obj\b")),
-                m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)), 0));
+            return Regex.Matches(ascii, @"(?m)^(\d+)\s+\d+\s+obj\b").Cast<Match>()
+                .Select(m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max();
         }
         private static string ObjectBody(string ascii, int number) {
             MatchCollection matches = Regex.Matches(ascii, @"(?ms)^" + number.ToString(CultureInfo.InvariantCulture) + @"\s+0\s+obj\s*(.*?)\s*endobj");
