@@ -129,7 +129,7 @@ namespace WelsaTec.Scan {
                     output.Write(item.Body, 0, item.Body.Length);
                     WriteAscii(output, "\nendobj\n");
                 }
-                long cross = output.Position;
+                long xrefOffset = output.Position;
                 WriteAscii(output, "xref\n");
                 foreach (Tuple<int, long> item in positions)
                     WriteAscii(output, item.Item1 + " 1\n" + item.Item2.ToString("0000000000",
@@ -137,7 +137,7 @@ namespace WelsaTec.Scan {
                 WriteAscii(output, "trailer\n<< /Size " + newSize + " /Root " + root + " /Info "
                     + infoNumber + " 0 R /Prev " + previousXref
                     + (string.IsNullOrEmpty(id) ? "" : " /ID " + id)
-                    + " >>\nstartxref\n" + cross + "\n%%EOF\n");
+                    + " >>\nstartxref\n" + xrefOffset + "\n%%EOF\n");
             });
         }
 

@@ -24,9 +24,9 @@ namespace WelsaTec.Scan
             Directory.CreateDirectory(output);
             try
             {
-                // Paths are quoted by Q so spaces in the script, input or output path stay in one
+                // Paths are quoted so spaces in the script, input or output path stay in one
                 // argument.
-                ProcessStartInfo start = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Q(script) + " -InputPath " + Q(Path.GetFullPath(pdfPath)) + " -OutputFolder " + Q(output));
+                ProcessStartInfo start = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Quote(script) + " -InputPath " + Quote(Path.GetFullPath(pdfPath)) + " -OutputFolder " + Quote(output));
                 start.UseShellExecute = false; start.CreateNoWindow = true; start.RedirectStandardOutput = true; start.RedirectStandardError = true; start.StandardOutputEncoding = System.Text.Encoding.UTF8; start.StandardErrorEncoding = System.Text.Encoding.UTF8;
                 string stdout, stderr; int exit;
                 using (Process process = Process.Start(start))
@@ -57,6 +57,6 @@ namespace WelsaTec.Scan
         /// <summary>
         /// Doubles any embedded quote; null becomes an empty quoted argument.
         /// </summary>
-        private static string Q(string value) { return "\"" + (value ?? "").Replace("\"", "\"\"") + "\""; }
+        private static string Quote(string value) { return "\"" + (value ?? "").Replace("\"", "\"\"") + "\""; }
     }
 }

@@ -137,11 +137,11 @@ namespace WelsaTec.Scan
                     // sides.
                     double left = (width - contentW) / 2d; double bottom = (height - contentH) / 2d;
                     string annots = annotationObjects ? " /Annots [" + annot + " 0 R]" : "";
-                    string pageObject = "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + F(width) + " " + F(height) + "] /Resources << /XObject << /Im1 " + image + " 0 R >> >> /Contents " + content + " 0 R" + annots + " >>";
+                    string pageObject = "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + Number(width) + " " + Number(height) + "] /Resources << /XObject << /Im1 " + image + " 0 R >> >> /Contents " + content + " 0 R" + annots + " >>";
                     WriteObject(stream, offsets, page, pageObject);
                     // The content stream maps the unit image square onto the computed rectangle
                     // with a single cm transform.
-                    byte[] contentBytes = Encoding.ASCII.GetBytes("q\n" + F(contentW) + " 0 0 " + F(contentH) + " " + F(left) + " " + F(bottom) + " cm\n/Im1 Do\nQ\n");
+                    byte[] contentBytes = Encoding.ASCII.GetBytes("q\n" + Number(contentW) + " 0 0 " + Number(contentH) + " " + Number(left) + " " + Number(bottom) + " cm\n/Im1 Do\nQ\n");
                     WriteStreamObject(stream, offsets, content, "<< /Length {0} >>", contentBytes, security);
                     string imageInfo = "<< /Type /XObject /Subtype /Image /Width " + bitmap.Width.ToString(CultureInfo.InvariantCulture) +
                         " /Height " + bitmap.Height.ToString(CultureInfo.InvariantCulture) +
@@ -162,8 +162,8 @@ namespace WelsaTec.Scan
             // Each xref entry is exactly 20 bytes: a ten-digit offset, a generation, "n", a space
             // and a newline.
             for (int id = 1; id <= totalObjects; id++) WriteAscii(stream, offsets[id].ToString("0000000000", CultureInfo.InvariantCulture) + " 00000 n " + "\n");
-            string id2 = Hex(fileId);
-            WriteAscii(stream, "trailer" + "\n" + "<< /Size " + (totalObjects + 1).ToString(CultureInfo.InvariantCulture) + " /Root 1 0 R" + " /Info " + infoId + " 0 R" + (security == null ? "" : " /Encrypt " + encryptId + " 0 R") + " /ID [<" + id2 + "><" + id2 + ">] >>" + "\n" + "startxref" + "\n" + xrefOffset.ToString(CultureInfo.InvariantCulture) + "\n" + "%%EOF" + "\n");
+            string fileIdHex = Hex(fileId);
+            WriteAscii(stream, "trailer" + "\n" + "<< /Size " + (totalObjects + 1).ToString(CultureInfo.InvariantCulture) + " /Root 1 0 R" + " /Info " + infoId + " 0 R" + (security == null ? "" : " /Encrypt " + encryptId + " 0 R") + " /ID [<" + fileIdHex + "><" + fileIdHex + ">] >>" + "\n" + "startxref" + "\n" + xrefOffset.ToString(CultureInfo.InvariantCulture) + "\n" + "%%EOF" + "\n");
         }
 
         private static string Annotation(PdfOptions options, int id, double width, double height, PdfSecurity security)
@@ -176,15 +176,15 @@ namespace WelsaTec.Scan
                 // side insets.
                 double bottom = height - 54d - 42d;
                 double top = height - 54d;
-                return "<< /Type /Annot /Subtype /Highlight /Rect [36 " + F(bottom) + " " + F(width - 36d) + " " + F(top) + "] /QuadPoints [36 " + F(top) + " " + F(width - 36d) + " " + F(top) + " 36 " + F(bottom) + " " + F(width - 36d) + " " + F(bottom) + "] /C [1 0.85 0] /Contents " + text + " >>";
+                return "<< /Type /Annot /Subtype /Highlight /Rect [36 " + Number(bottom) + " " + Number(width - 36d) + " " + Number(top) + "] /QuadPoints [36 " + Number(top) + " " + Number(width - 36d) + " " + Number(top) + " 36 " + Number(bottom) + " " + Number(width - 36d) + " " + Number(bottom) + "] /C [1 0.85 0] /Contents " + text + " >>";
             }
             if (mode.Equals("Rectangle", StringComparison.OrdinalIgnoreCase) || mode.Equals("Square", StringComparison.OrdinalIgnoreCase))
             {
-                return "<< /Type /Annot /Subtype /Square /Rect [36 " + F(height - 144d) + " " + F(width - 36d) + " " + F(height - 54d) + "] /C [0.85 0.1 0.1] /BS << /W 2 >> /Contents " + text + " >>";
+                return "<< /Type /Annot /Subtype /Square /Rect [36 " + Number(height - 144d) + " " + Number(width - 36d) + " " + Number(height - 54d) + "] /C [0.85 0.1 0.1] /BS << /W 2 >> /Contents " + text + " >>";
             }
             // Any mode other than Highlight or Rectangle/Square falls back to a closed sticky note
             // in the top-left corner, with Author as its title.
-            return "<< /Type /Annot /Subtype /Text /Rect [36 " + F(height - 78d) + " 60 " + F(height - 54d) + "] /Contents " + text + " /T " + PdfString(options.Author, id, security) + " /Open false >>";
+            return "<< /Type /Annot /Subtype /Text /Rect [36 " + Number(height - 78d) + " 60 " + Number(height - 54d) + "] /Contents " + text + " /T " + PdfString(options.Author, id, security) + " /Open false >>";
         }
 
         public static long EstimateBytes(IList<PageDocument> pages, int jpegQuality)
@@ -229,7 +229,7 @@ namespace WelsaTec.Scan
             {
                 ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(delegate(ImageCodecInfo x) { return x.FormatID == ImageFormat.Jpeg.Guid; });
                 // Quality is clamped to 30–100 before encoding.
-                using (EncoderParameters parameters = new EncoderParameters(1)) { parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Max(30, Math.Min(100, quality))); bitmap.Save(stream, codec, parameters); }
+                using (EncoderParameters parameters = new EncoderParameters(1)) { parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, Math.Max(30, Math.Min(100, quality))); bitmap.Save(stream, codec, parameters); }
                 return stream.ToArray();
             }
         }
@@ -277,7 +277,7 @@ namespace WelsaTec.Scan
         /// Code page 1252 keeps the header's high-byte characters as single bytes.
         /// </summary>
         private static void WriteAscii(Stream stream, string text) { byte[] bytes = Encoding.GetEncoding(1252).GetBytes(text); stream.Write(bytes, 0, bytes.Length); }
-        private static string F(double value) { return value.ToString("0.###", CultureInfo.InvariantCulture); }
+        private static string Number(double value) { return value.ToString("0.###", CultureInfo.InvariantCulture); }
     }
 
     internal sealed class PdfSecurity

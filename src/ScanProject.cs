@@ -123,24 +123,24 @@ namespace WelsaTec.Scan
                     values[lines[i].Substring(0, tab)] = Encoding.UTF8.GetString(Convert.FromBase64String(lines[i].Substring(tab + 1)));
             }
             var p = new ScanProfile();
-            p.Name = S(values, "Name", p.Name); p.Device = S(values, "Device", p.Device); p.Source = S(values, "Source", p.Source);
+            p.Name = Value(values, "Name", p.Name); p.Device = Value(values, "Device", p.Device); p.Source = Value(values, "Source", p.Source);
             // Integers are clamped rather than rejected. For example, Dpi 2000 loads as 1200 and
             // Dpi 10 as 75, while a non-numeric value keeps the default of 300.
-            p.Dpi = I(values, "Dpi", p.Dpi, 75, 1200); p.ColorMode = S(values, "ColorMode", p.ColorMode); p.Duplex = B(values, "Duplex", p.Duplex);
-            p.MaximumPages = I(values, "MaximumPages", p.MaximumPages, 1, 1000); p.OcrLanguage = S(values, "OcrLanguage", p.OcrLanguage); p.SearchablePdf = B(values, "SearchablePdf", p.SearchablePdf);
+            p.Dpi = Integer(values, "Dpi", p.Dpi, 75, 1200); p.ColorMode = Value(values, "ColorMode", p.ColorMode); p.Duplex = Boolean(values, "Duplex", p.Duplex);
+            p.MaximumPages = Integer(values, "MaximumPages", p.MaximumPages, 1, 1000); p.OcrLanguage = Value(values, "OcrLanguage", p.OcrLanguage); p.SearchablePdf = Boolean(values, "SearchablePdf", p.SearchablePdf);
             // The PDF/A and password check done in Serialize is not repeated here, so a loaded
             // profile can hold both. The next Save will then throw.
-            p.PdfA = B(values, "PdfA", p.PdfA);
-            p.OutputPath = S(values, "OutputPath", p.OutputPath); p.PageSize = S(values, "PageSize", p.PageSize); p.JpegQuality = I(values, "JpegQuality", p.JpegQuality, 30, 100);
-            p.Title = S(values, "Title", p.Title); p.Author = S(values, "Author", p.Author); p.Subject = S(values, "Subject", p.Subject); p.Keywords = S(values, "Keywords", p.Keywords);
+            p.PdfA = Boolean(values, "PdfA", p.PdfA);
+            p.OutputPath = Value(values, "OutputPath", p.OutputPath); p.PageSize = Value(values, "PageSize", p.PageSize); p.JpegQuality = Integer(values, "JpegQuality", p.JpegQuality, 30, 100);
+            p.Title = Value(values, "Title", p.Title); p.Author = Value(values, "Author", p.Author); p.Subject = Value(values, "Subject", p.Subject); p.Keywords = Value(values, "Keywords", p.Keywords);
             // An encrypted password that cannot be decrypted, for example when the file comes from
             // another user or machine, loads as an empty string instead of failing the whole
             // profile.
-            p.Password = Unprotect(S(values, "Password", p.Password)); p.OwnerPassword = Unprotect(S(values, "OwnerPassword", p.OwnerPassword)); p.AnnotationText = S(values, "AnnotationText", p.AnnotationText); p.AnnotationMode = S(values, "AnnotationMode", p.AnnotationMode); p.AllowPrinting = B(values, "AllowPrinting", p.AllowPrinting);
-            p.AllowCopying = B(values, "AllowCopying", p.AllowCopying); p.AllowModifying = B(values, "AllowModifying", p.AllowModifying); p.AllowAnnotations = B(values, "AllowAnnotations", p.AllowAnnotations);
-            p.Deskew = B(values, "Deskew", p.Deskew); p.CropWhite = B(values, "CropWhite", p.CropWhite); p.CleanBackground = B(values, "CleanBackground", p.CleanBackground);
-            p.Grayscale = B(values, "Grayscale", p.Grayscale); p.BlackWhite = B(values, "BlackWhite", p.BlackWhite); p.RemoveBlank = B(values, "RemoveBlank", p.RemoveBlank); p.RemovePunchHoles = B(values, "RemovePunchHoles", p.RemovePunchHoles); p.RemoveBorders = B(values, "RemoveBorders", p.RemoveBorders); p.Descreen = B(values, "Descreen", p.Descreen);
-            p.Brightness = I(values, "Brightness", p.Brightness, -100, 100); p.Contrast = I(values, "Contrast", p.Contrast, -100, 100);
+            p.Password = Unprotect(Value(values, "Password", p.Password)); p.OwnerPassword = Unprotect(Value(values, "OwnerPassword", p.OwnerPassword)); p.AnnotationText = Value(values, "AnnotationText", p.AnnotationText); p.AnnotationMode = Value(values, "AnnotationMode", p.AnnotationMode); p.AllowPrinting = Boolean(values, "AllowPrinting", p.AllowPrinting);
+            p.AllowCopying = Boolean(values, "AllowCopying", p.AllowCopying); p.AllowModifying = Boolean(values, "AllowModifying", p.AllowModifying); p.AllowAnnotations = Boolean(values, "AllowAnnotations", p.AllowAnnotations);
+            p.Deskew = Boolean(values, "Deskew", p.Deskew); p.CropWhite = Boolean(values, "CropWhite", p.CropWhite); p.CleanBackground = Boolean(values, "CleanBackground", p.CleanBackground);
+            p.Grayscale = Boolean(values, "Grayscale", p.Grayscale); p.BlackWhite = Boolean(values, "BlackWhite", p.BlackWhite); p.RemoveBlank = Boolean(values, "RemoveBlank", p.RemoveBlank); p.RemovePunchHoles = Boolean(values, "RemovePunchHoles", p.RemovePunchHoles); p.RemoveBorders = Boolean(values, "RemoveBorders", p.RemoveBorders); p.Descreen = Boolean(values, "Descreen", p.Descreen);
+            p.Brightness = Integer(values, "Brightness", p.Brightness, -100, 100); p.Contrast = Integer(values, "Contrast", p.Contrast, -100, 100);
             return p;
         }
 
@@ -155,12 +155,12 @@ namespace WelsaTec.Scan
             try { Save(path); var p = Load(path); p.Name = name; return p; }
             finally { try { File.Delete(path); } catch { } }
         }
-        static string S(IDictionary<string, string> v, string key, string fallback) { string value; return v.TryGetValue(key, out value) ? value : fallback; }
+        static string Value(IDictionary<string, string> v, string key, string fallback) { string value; return v.TryGetValue(key, out value) ? value : fallback; }
         /// <summary>
         /// A missing key or any text bool.TryParse rejects keeps the fallback value.
         /// </summary>
-        static bool B(IDictionary<string, string> v, string key, bool fallback) { bool value; return v.ContainsKey(key) && bool.TryParse(v[key], out value) ? value : fallback; }
-        static int I(IDictionary<string, string> v, string key, int fallback, int min, int max) { int value; return !v.ContainsKey(key) || !int.TryParse(v[key], NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? fallback : Math.Max(min, Math.Min(max, value)); }
+        static bool Boolean(IDictionary<string, string> v, string key, bool fallback) { bool value; return v.ContainsKey(key) && bool.TryParse(v[key], out value) ? value : fallback; }
+        static int Integer(IDictionary<string, string> v, string key, int fallback, int min, int max) { int value; return !v.ContainsKey(key) || !int.TryParse(v[key], NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? fallback : Math.Max(min, Math.Min(max, value)); }
         /// <summary>
         /// Changing this entropy makes every password already stored in a profile undecryptable,
         /// and they will load as empty.

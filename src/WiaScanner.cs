@@ -66,16 +66,15 @@ namespace WelsaTec.Scan {
       const int source = 3088;
       const int dpiX = 6147, dpiY = 6148, color = 6146, pageSize = 3097;
       var result = new List<string>();
-      object manager = null;
+      dynamic manager = null;
       dynamic device = null;
       dynamic collection = null;
       try {
         var type = ComType("WIA.DeviceManager") ??
                    throw new InvalidOperationException("Windows Image Acquisition is unavailable.");
         manager = Activator.CreateInstance(type);
-        dynamic devices = manager;
         dynamic selected = null;
-        foreach (var info in devices.DeviceInfos) {
+        foreach (var info in manager.DeviceInfos) {
           if ((int)info.Type != 1) continue;
           string name = DeviceName(info);
           // The first scanner found is kept as a fallback, and an exact case-insensitive name
@@ -160,12 +159,12 @@ namespace WelsaTec.Scan {
     /// devices cannot be told apart by name.
     /// </summary>
     private static string DeviceName(object info) {
-      string fallback = "Scanner";
+      string name = "Scanner";
       try {
         foreach (var property in ((dynamic)info).Properties)
-          if ((int)property.PropertyID == 7) { fallback = Convert.ToString(property.Value); break; }
+          if ((int)property.PropertyID == 7) { name = Convert.ToString(property.Value); break; }
       } catch { }
-      return fallback;
+      return name;
     }
 
     /// <summary>
