@@ -215,7 +215,7 @@ namespace WelsaTec.Scan {
         }
         private static IEnumerable<int> PageNumbers(string ascii) {
             Match[] matches = Regex.Matches(ascii,
-                @"(?m)^(\d+)\s+0\s+obj\s*\r?\n\s*<<\s*/Type\s*/Page(?!s)\b").Cast<Match>().ToArray();
+                @"(?ms)^(\d+)\s+0\s+obj\s*\r?\n\s*<<(?:(?!endobj).)*?/Type\s*/Page(?!s)\b").Cast<Match>().ToArray();
             return matches.Select(m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).Distinct();
         }
         private static int MaxObjectNumber(string ascii) {

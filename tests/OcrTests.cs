@@ -10,18 +10,20 @@ namespace WelsaTec.Scan.Tests
 
         private static string Qdf(string pdf) => Cli.Tool("qpdf", "--qdf", "--object-streams=disable", pdf, "-");
 
-        [Fact]
-        public void OcrWritesTheWordsInfoAndAnnotationOnTheFirstPage()
+        // A page with a UV identifier is rewritten by qpdf before the note is added.
+        [Theory]
+        [InlineData("Invoice number 4821", "4821")]
+        [InlineData("Claim UV12345 received", "UV12345")]
+        public void OcrWritesTheWordsInfoAndAnnotationOnTheFirstPage(string firstText, string word)
         {
-            string first = TestImages.Png(folder, "first.png", "Invoice number 4821");
+            string first = TestImages.Png(folder, "first.png", firstText);
             string second = TestImages.Png(folder, "second.png", "Second page");
             string output = Path.Combine(folder, "ocr.pdf");
             var result = Cli.Run("--ocr", output, first, second, "--title", "Quarterly", "--author", "Ann Author", "--annotation", "Check this");
             Assert.Equal(0, result.Exit);
             Assert.Contains("\"searchable\":true,\"pdfa\":false", result.Out);
             string text = Cli.Tool("pdftotext", output, "-");
-            Assert.Contains("Invoice", text);
-            Assert.Contains("4821", text);
+            Assert.Contains(word, text);
             string info = CommandLineTests.Info(output);
             Assert.Contains("Title: Quarterly", info);
             Assert.Contains("Author: Ann Author", info);
